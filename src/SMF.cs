@@ -221,12 +221,12 @@ namespace RunningProcs_WinForm
                 ViewStr.Position = offsetState;
                 ViewStr.WriteByte(state);
                 int idx = 0;
-                // Zero-filled, so names shorter than 64 bytes end up padded with zeros that
-                // readers trim.
-                byte[] data = new byte[4+(procNames.Count * maxNameLength)];
                 int procCount = procNames.Count;
                 int processesToWrite;
                 if (procCount > maxTaskLength) { processesToWrite = maxTaskLength; } else { processesToWrite = procCount; }
+                // Zero-filled, so names shorter than 64 bytes end up padded with zeros that
+                // readers trim.
+                byte[] data = new byte[4+(processesToWrite * maxNameLength)];
 
                 // ProcessNames currently Writing;
                 byte[] len = BitConverter.GetBytes(processesToWrite);
