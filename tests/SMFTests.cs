@@ -112,8 +112,7 @@ namespace RunningProcs_WinForm.Tests
 				smf.Refresh();
 				Assert.False(smf.isRaceHubRunning());
 
-				raceHub = Processes.StartRaceHub();
-				Thread.Sleep(500);
+				raceHub = Processes.StartNamed("RaceHub");
 				smf.Refresh();
 				Assert.True(smf.isRaceHubRunning());
 				Processes.Stop(raceHub);
