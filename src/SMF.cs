@@ -60,9 +60,9 @@ namespace RunningProcs_WinForm
             Process[] procs = Process.GetProcesses();
 			foreach (Process proc in procs)
 			{
-                if (proc != null && proc.ProcessName != null) {
-                    try
-                    {
+                try
+                {
+                    if (proc != null && proc.ProcessName != null) {
                         // Names that merely contain the text count as the companion, but this
                         // helper's own name is excluded so it never detects itself.
                         if (proc.ProcessName.Contains("RaceHub") && proc.ProcessName != "RaceHub_Service")
@@ -71,10 +71,10 @@ namespace RunningProcs_WinForm
                         }
                         procNames.Add(proc.ProcessName);
                     }
-                    catch (Exception)
-                    {
+                }
+                catch (Exception)
+                {
 
-                    }
                 }
 			}
 

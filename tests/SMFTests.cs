@@ -45,6 +45,21 @@ namespace RunningProcs_WinForm.Tests
 				Assert.Equal(64, BitConverter.ToInt32(block, 8));
 				Assert.Equal(1024, BitConverter.ToInt32(block, 12));
 				Assert.Contains(Process.GetCurrentProcess().ProcessName, Names(block));
+
+				// Processes that end while a refresh reads their names are left out of the list.
+				bool done = false;
+				Thread starter = new Thread(() => { while (!done) Process.Start("/bin/true").WaitForExit(); });
+				starter.Start();
+				try
+				{
+					for (int i = 0; i < 100; i++) smf.Refresh();
+				}
+				finally
+				{
+					done = true;
+					starter.Join();
+				}
+				Assert.Contains(Process.GetCurrentProcess().ProcessName, Names(ReadBlock()));
 			}
 			finally
 			{
