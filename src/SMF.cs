@@ -123,7 +123,7 @@ namespace RunningProcs_WinForm
 				try
 				{
 					// 65536 bytes hold 1024 names of 64 bytes, matching maxTaskLength.
-					smSize = headerSize + (65536);
+					smSize = headerSize + (maxTaskLength * maxNameLength);
 					mmf = MemoryMappedFile.CreateOrOpen(smName, smSize);
 					ViewStr = mmf.CreateViewStream();
 					// Capacity can exceed the requested size, so the actual view size is kept.
