@@ -6,7 +6,7 @@ namespace RunningProcs_WinForm
 {
 	static class Program
 	{
-		[STAThreadAttribute]
+		[STAThread]
 		static void Main()
 		{
 			Application.EnableVisualStyles();
